@@ -40,15 +40,15 @@ namespace Shared
         }
 
         /// <summary>
-        /// Every record goes through String.Format, because an empty params array is not null, so
-        /// literal braces in a record without parameters make Format throw and the record is lost.
+        /// The record goes through String.Format only when parameters are given, so a record
+        /// without parameters is written as it is, braces included.
         /// </summary>
         public static void WriteLogRecord(String record, params object[] parameters)
         {
             try
             {
                 var logRecord = "[OK] " + record;
-                if (parameters != null)
+                if (parameters != null && parameters.Length > 0)
                 {
                     logRecord = String.Format(logRecord, parameters);
                 }
