@@ -56,7 +56,7 @@ namespace FenviNix.Tests
             try
             {
                 var found = ProcessUtils.FindProcesses("FNXTOOL");
-                Assert.Equal(new[] { exact.Id, dotted.Id }, found.Select(x => x.Id).OrderBy(x => x));
+                Assert.Equal(new[] { exact.Id, dotted.Id }.OrderBy(x => x), found.Select(x => x.Id).OrderBy(x => x));
 
                 found.ForEach(ProcessUtils.KillProcess);
                 Assert.True(exact.HasExited && dotted.HasExited);
