@@ -110,6 +110,22 @@ namespace FenviNix.Tests
         }
 
         [Fact]
+        public void StandardUninstallRemovesTheInstallerEntriesWhenTheInstallerProductsKeyIsMissing()
+        {
+            Scratch.NewWorkingFolder();
+            Registry.ClassesRoot.DeleteSubKeyTree(@"Installer\Products", false);
+            var machine = Registry.LocalMachine;
+            machine.CreateSubKey(UNINSTALL + "Bundle").SetValue("BundleUpgradeCode", "{8CA581B3-9BF1-2942-8D86-3B7A5DCDF5FE}");
+            machine.CreateSubKey(USER_DATA_PRODUCTS + @"1234\InstallProperties").SetValue("DisplayName", "Sollenix");
+
+            Logger.SetFileName(Uninstall.LOG_FILE_NAME);
+            Uninstall.Start(false);
+
+            Assert.False(Exists(machine, UNINSTALL + "Bundle"));
+            Assert.False(Exists(machine, USER_DATA_PRODUCTS + "1234"));
+        }
+
+        [Fact]
         public void AdvancedUninstallRestoresTemplatesAndOwnershipBeforeTheStandardSteps()
         {
             Scratch.NewWorkingFolder();
