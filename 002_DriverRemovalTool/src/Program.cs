@@ -84,7 +84,7 @@ namespace Driver_Removal_Tool
                         Logger.WriteLogRecord("Deleting driver: {0}", driver);
                         // The service name is the driver file name without its extension, so a
                         // file "x.sys" is handled as service "x".
-                        var serviceName = Path.GetFileNameWithoutExtension(driverName); ;
+                        var serviceName = Path.GetFileNameWithoutExtension(driverName);
                         // The service is stopped before it is unregistered and its file deleted,
                         // since a loaded driver's file cannot be removed.
                         var outputStr = WindowsTools.ExecuteCommand("sc", "stop " + serviceName, true, REGISTRATION_TIMEOUT, true);

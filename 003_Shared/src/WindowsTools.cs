@@ -115,7 +115,7 @@ namespace Shared
                         // Reached on timeout, or when the process exited but its output streams
                         // did not close in time.
                         if (!process.HasExited)
-                            {
+                        {
                             Logger.WriteLogRecord("Process {0} has timed out timeout={1}. Killing it.", fileName, timeout);
                             process.Kill();
                         }
